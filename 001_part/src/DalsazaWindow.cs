@@ -135,8 +135,10 @@ internal sealed class DalsazaWindow : Form
                 }
                 else
                 {
-                    // Any unrecognised message is taken as backup JSON.
-                    SaveLocalBackup(message);
+                    // Any unrecognised message is taken as backup JSON. A write that fails, say to a
+                    // missing folder, is reported so the page does not take the backup as saved.
+                    try { SaveLocalBackup(message); }
+                    catch (Exception) { core.PostWebMessageAsString("backup-failed"); }
                 }
             }
             catch (Exception) { }

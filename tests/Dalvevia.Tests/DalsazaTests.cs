@@ -73,6 +73,9 @@ public class DalsazaTests
         app.Send("printers");
         app.Expect("printers-list:");
         Assert.Equal("{\"orders\":[1,2]}", File.ReadAllText(Path.Combine(folder, "dalvevia-desktop-latest.json")));
+        Directory.Delete(folder, true);
+        app.Send("{\"orders\":[3]}");
+        Assert.Equal("backup-failed", app.Expect("backup-failed", 5));
     }
 
     [Fact]
