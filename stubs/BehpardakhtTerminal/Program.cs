@@ -1,5 +1,5 @@
 // Stand-in for a Behpardakht card terminal on the LAN, speaking the wire format told in
-// 001_part/src/BehpardakhtPos.cs: answers the status request with READY, and approves a sale
+// Dalsaza/src/BehpardakhtPos.cs: answers the status request with READY, and approves a sale
 // while its amount fits the card balance, after a moment such as a cardholder takes.
 // Usage: BehpardakhtTerminal ADDRESS PORT BALANCE
 using System.Net;

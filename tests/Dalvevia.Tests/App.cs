@@ -12,7 +12,7 @@ using Xunit;
 sealed class App : IDisposable
 {
     public static readonly string Root = FindRoot();
-    public const string Dalsaza = "001_part/bin/Debug/net48/Dalsaza.exe";
+    public const string Dalsaza = "Dalsaza/bin/Debug/net48/Dalsaza.exe";
     public readonly string Home = Directory.CreateTempSubdirectory("dalvevia-").FullName;
     public readonly ConcurrentQueue<string> Errors = new();
     public readonly Process Process;

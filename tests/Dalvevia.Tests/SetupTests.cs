@@ -3,7 +3,7 @@ using Xunit;
 
 public class SetupTests
 {
-    const string Setup = "002_part/bin/Debug/net48/DalveviaSetup.exe";
+    const string Setup = "DalveviaSetup/bin/Debug/net48/DalveviaSetup.exe";
     static readonly string[] Files = ["Dalsaza.exe", "Microsoft.Web.WebView2.Core.dll", "Microsoft.Web.WebView2.WinForms.dll", "WebView2Loader.dll", "WebView2-LICENSE.txt"];
 
     static void AssertInstalled(App setup, string home)
