@@ -194,18 +194,17 @@ internal sealed class DalsazaWindow : Form
             return;
         String result = "invalid";
         Int64 amount = 0;
-        System.Net.IPAddress address;
+        IPAddress address;
         // Comparing with address.ToString() rejects non-canonical spellings such as leading zeros,
         // so the terminal is called with exactly the string that was checked. The amount must be
         // 1..214748364.
         if (IPAddress.TryParse(values[2], out address) && values[2] == address.ToString() && Int32.TryParse(values[3], out Int32 port) && port >= 1 && port <= 65535 && (test || Int64.TryParse(values[4], out amount) && amount > 0 && amount <= 214748364))
         {
-            Byte[] privateBytes = address.GetAddressBytes();
+            Byte[] addressBytes = address.GetAddressBytes();
             // Only private IPv4 addresses pass: 10.x.x.x, 172.16–31.x.x and 192.168.x.x. Anything
             // else, including all IPv6, leaves the result at "invalid" and the terminal is never
             // contacted.
-            if (privateBytes.Length != 4 || (privateBytes[0] != 10 && (privateBytes[0] != 172 || privateBytes[1] < 16 || privateBytes[1] > 31) && (privateBytes[0] != 192 || privateBytes[1] != 168))) {}
-            else
+            if (!(addressBytes.Length != 4 || (addressBytes[0] != 10 && (addressBytes[0] != 172 || addressBytes[1] < 16 || addressBytes[1] > 31) && (addressBytes[0] != 192 || addressBytes[1] != 168))))
             {
                 result = "busy";
                 if (!terminalBusy)
