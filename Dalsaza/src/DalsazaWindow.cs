@@ -269,13 +269,13 @@ internal sealed class DalsazaWindow : Form
             values[5] = "";
         }
         // Paper width must be exactly 58 or 80 mm, and height 20..3000 mm.
-        if (Double.TryParse(values[3], NumberStyles.Float, CultureInfo.InvariantCulture, out Double mm) && (mm == 58 || mm == 80) && Double.TryParse(values[4], NumberStyles.Float, CultureInfo.InvariantCulture, out Double height) && height >= 20 && height <= 3000 && values[5].Length > 0 && values[5].Length < 1900000)
+        if (Double.TryParse(values[3], NumberStyles.Float, CultureInfo.InvariantCulture, out Double widthMm) && (widthMm == 58 || widthMm == 80) && Double.TryParse(values[4], NumberStyles.Float, CultureInfo.InvariantCulture, out Double heightMm) && heightMm >= 20 && heightMm <= 3000 && values[5].Length > 0 && values[5].Length < 1900000)
         {
             result = "busy";
             if (!printing)
             {
                 printing = true;
-                try { result = await PrintHtml(printer, mm, height, values[5], values[0] == "print-roll"); }
+                try { result = await PrintHtml(printer, widthMm, heightMm, values[5], values[0] == "print-roll"); }
                 catch (Exception) { result = "error"; }
                 finally { printing = false; }
             }
